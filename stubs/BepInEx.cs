@@ -65,7 +65,7 @@ namespace BepInEx
 
     /// <summary>
     /// Loads every dll in BepInEx/plugins/ and adds each BepInPlugin class to a GameObject of its
-    /// own, which runs its Awake.
+    /// own, which runs its Awake; then the config that Awake bound is written.
     /// </summary>
     internal static class Chainloader
     {
@@ -78,7 +78,7 @@ namespace BepInEx
                     BepInPlugin info = type.GetCustomAttribute<BepInPlugin>();
                     if (info == null || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                     Console.WriteLine("[Info   :   BepInEx] Loading [" + info.Name + " " + info.Version + "]");
-                    new GameObject { name = info.Name }.AddComponent(type);
+                    ((BaseUnityPlugin)new GameObject { name = info.Name }.AddComponent(type)).Config.Save();
                 }
             }
         }
@@ -89,7 +89,7 @@ namespace BepInEx.Configuration
 {
     /// <summary>
     /// The plugin's .cfg file: [Section], "## description" and "Key = value" lines. A value found
-    /// in the file wins over the default; the file is written again after every Bind.
+    /// in the file wins over the default; Save writes every bound entry back.
     /// </summary>
     public class ConfigFile
     {
@@ -119,11 +119,10 @@ namespace BepInEx.Configuration
             if (fileValues.TryGetValue(section + "." + key, out string text))
                 entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
             entries.Add(new Entry(section, key, description, () => entry.Value));
-            Save();
             return entry;
         }
 
-        private void Save()
+        internal void Save()
         {
             List<string> lines = new List<string>();
             foreach (IGrouping<string, Entry> group in entries.GroupBy(e => e.Section))

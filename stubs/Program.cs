@@ -86,7 +86,6 @@ internal static class Program
             GameObject prefab = ZNetScene.instance.GetPrefab(words[0]) ?? throw new InvalidDataException(path + ": unknown prefab " + words[0]);
             ZDO zdo = ZDOMan.instance.CreateNewZDO(new Vector3(Number(words[1]), Number(words[2]), Number(words[3])), prefab.name.GetStableHashCode());
             zdo.SetOwner(0);
-            zdo.Persistent = true;
             foreach (string word in words.Skip(4))
             {
                 string[] kv = word.Split('=', 2);
