@@ -524,9 +524,8 @@ namespace SignPlanter
         }
 
         // Picks a plant. If its instance is loaded, the game's own pick handler is invoked
-        // directly after the server claims ownership. Otherwise, with clients online, a pick
-        // request is routed to the plant; with nobody online the pick is done from the
-        // stored data.
+        // directly after the server claims ownership. Otherwise, when an online client owns the
+        // plant, a pick request is routed to it; else the pick is done from the stored data.
         /// <param name="prefabName">The plant's prefab name, passed in rather than looked up again.</param>
         private bool HarvestZdo(ZDO z, string prefabName)
         {
@@ -556,8 +555,8 @@ namespace SignPlanter
                 return false;
             }
 
-            // With a client present, the pick request goes to the client that owns the plant.
-            if (ZNet.instance.GetPeers().Count > 0)
+            // The pick request goes to the online client that owns the plant, and so has it loaded.
+            if (ZNet.instance.GetPeers().Any(p => p.m_uid == z.GetOwner()))
             {
                 // Both RPC names are sent with the same argument. The result is never observed, so
                 // this path always reports success.
@@ -566,12 +565,12 @@ namespace SignPlanter
                 return true;
             }
 
-            // Reached only when the plant is not loaded and no peers are connected.
+            // Reached only when the plant is not loaded and no online client owns it.
             return HarvestStored(z, prefabName);
         }
 
         /// <summary>
-        /// Answers a pick from the plant's Pickable prefab with nobody online: the produce
+        /// Answers a pick from the plant's Pickable prefab with nobody holding it loaded: the produce
         /// item appears at the plant, and the plant is removed if it does not respawn,
         /// otherwise marked as picked.
         /// </summary>

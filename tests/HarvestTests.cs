@@ -19,15 +19,18 @@ namespace SignPlanter.Tests
             Assert.DoesNotContain("Routed RPC", log);
         }
 
-        [Fact]
-        public void UnloadedPlantWithPlayersOnline_GetsRoutedPickRequests()
+        [Theory]
+        [InlineData(" owner=7", true)]
+        [InlineData("", false)]
+        public void UnloadedPlantWithPlayersOnline_GoesToItsOwnerOrIsPickedFromStoredData(string owner, bool routed)
         {
-            Server server = new Server(JobTests.Ward + "Player 500 0 500 peer=7 playerID=1001\n" + Sign + "Pickable_Carrot 2 0 12\n");
+            Server server = new Server(JobTests.Ward + "Player 500 0 500 peer=7 playerID=1001\n" + Sign + "Pickable_Carrot 2 0 12" + owner + "\n");
             string log = server.Run();
             string carrot = server.SessionId + ":4";
-            Assert.Contains("Routed RPC RPC_Pick to peer 0, object " + carrot + ": 0\n", log);
-            Assert.Contains("Routed RPC Pick to peer 0, object " + carrot + ": 0\n", log);
-            Assert.DoesNotContain("picked", server.Object("Pickable_Carrot 2 0 12"));
+            Assert.Equal(routed, log.Contains("Routed RPC RPC_Pick to peer 0, object " + carrot + ": 0\n"));
+            Assert.Equal(routed, log.Contains("Routed RPC Pick to peer 0, object " + carrot + ": 0\n"));
+            Assert.Equal(routed, server.World.Any(l => l.StartsWith("Pickable_Carrot ")));
+            Assert.Equal(!routed, server.World.Any(l => l.StartsWith("Carrot 2 0.5 12 ")));
         }
 
         [Fact]
