@@ -125,7 +125,7 @@ namespace SignPlanter
         private static MethodInfo pickMethod;
         private static bool pickWarned;
         /// <summary>
-        /// Lets the static Debug_Log reach the plugin's logger; it is set in Awake before the loop
+        /// Lets the static LogInfo reach the plugin's logger; it is set in Awake before the loop
         /// starts.
         /// </summary>
         private static SignPlanterPlugin instance;
@@ -483,7 +483,7 @@ namespace SignPlanter
                 // Locate a harvest sign in range whose filter matches and whose ward permits the pick.
                 candidates++;
                 Vector3 plantPos = z.GetPosition();
-                HarvestSign? found_ = null;
+                HarvestSign? match = null;
                 bool inRange = false, blocked = false;
                 // The first sign that is in range, matches the filter and passes the ward check
                 // wins. If none wins, the plant is counted as ward-blocked when any in-range sign
@@ -496,10 +496,10 @@ namespace SignPlanter
                     inRange = true;
                     if (h.filter.Length > 0 && prefab.IndexOf(h.filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
                     if (cfgRequireWard.Value && !InPermittedWard(wards, plantPos, h.creator)) { blocked = true; continue; }
-                    found_ = h;
+                    match = h;
                     break;
                 }
-                if (found_ == null)
+                if (match == null)
                 {
                     if (!inRange) outOfRange++;
                     else if (blocked) wardBlocked++;
@@ -677,7 +677,7 @@ namespace SignPlanter
             {
                 FieldInfo f = AccessTools.Field(typeof(ZDOMan), "m_objectsBySector");
                 sectors = f != null ? f.GetValue(ZDOMan.instance) as List<ZDO>[] : null;
-                if (sectors == null) { Debug_Log("Fast lookup unavailable (zone lists not found); using full scans."); return; }
+                if (sectors == null) { LogInfo("Fast lookup unavailable (zone lists not found); using full scans."); return; }
                 // Treats the list array as a square grid, so the width is the rounded square root.
                 sectorWidth = (int)Math.Round(Math.Sqrt(sectors.Length));
                 Vector2s zone = ZoneSystem.GetZone(sign.GetPosition());
@@ -685,12 +685,12 @@ namespace SignPlanter
                 // The layout counts as confirmed only if the sign itself sits in the list its
                 // position maps to. Any other result leaves fastOk false and keeps the full scans.
                 fastOk = idx >= 0 && sectors[idx] != null && sectors[idx].Contains(sign);
-                Debug_Log(fastOk ? "Fast lookup active." : "Fast lookup check failed; using full scans.");
+                LogInfo(fastOk ? "Fast lookup active." : "Fast lookup check failed; using full scans.");
             }
-            catch (Exception e) { fastOk = false; Debug_Log("Fast lookup error, using full scans: " + e.Message); }
+            catch (Exception e) { fastOk = false; LogInfo("Fast lookup error, using full scans: " + e.Message); }
         }
 
-        private static void Debug_Log(string msg)
+        private static void LogInfo(string msg)
         {
             if (instance != null) instance.Logger.LogInfo(msg);
         }
