@@ -298,7 +298,7 @@ namespace SignPlanter
                 {
                     if (g == null) continue;
                     List<string> flags = new List<string>();
-                    if (g.GetComponent<global::Plant>() != null) flags.Add("Plant");
+                    if (g.GetComponent<Plant>() != null) flags.Add("Plant");
                     if (g.GetComponent<Pickable>() != null) flags.Add("Pickable");
                     if (g.GetComponent<Piece>() != null) flags.Add("Piece");
                     lines.Add(g.name + (flags.Count > 0 ? "  [" + string.Join(",", flags) + "]" : ""));
@@ -535,10 +535,9 @@ namespace SignPlanter
 
             if (pick != null && pickMethod != null)
             {
-                ZNetView zn = nv.GetComponent<ZNetView>();
                 // Ownership is claimed only when the view is valid; the pick method is invoked
                 // either way.
-                if (zn != null && zn.IsValid()) zn.ClaimOwnership();
+                if (nv.IsValid()) nv.ClaimOwnership();
 
                 ParameterInfo[] ps = pickMethod.GetParameters();
                 // A one-parameter signature receives only the sender id, 0.
@@ -849,8 +848,7 @@ namespace SignPlanter
         /// </summary>
         private static void RemoveZdo(ZDO zdo)
         {
-            ZNetView nv = ZNetScene.instance.FindInstance(zdo);
-            ZNetView view = nv != null ? nv.GetComponent<ZNetView>() : null;
+            ZNetView view = ZNetScene.instance.FindInstance(zdo);
             if (view != null && view.IsValid()) { view.ClaimOwnership(); view.Destroy(); }
             else { zdo.SetOwner(ZDOMan.GetSessionID()); ZDOMan.instance.DestroyZDO(zdo); }
         }
